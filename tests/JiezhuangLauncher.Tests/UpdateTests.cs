@@ -1,0 +1,141 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using System.Windows.Forms;
+using Xunit;
+
+public class UpdateTests : LauncherTestBase
+{
+    private readonly LocalHttpServer http = new LocalHttpServer();
+    private readonly string temp = Path.Combine(Path.GetTempPath(), "jz-" + Guid.NewGuid().ToString("N"));
+
+    public override void Dispose()
+    {
+        base.Dispose();
+        http.Dispose();
+        if (Directory.Exists(temp)) Directory.Delete(temp, true);
+        File.Delete(Path.Combine(root, "realign.txt"));
+    }
+
+    private static string Sha1(string text)
+    {
+        using (SHA1 sha = SHA1.Create())
+            return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "");
+    }
+
+    private static string Entry(string path, string text, string url)
+    {
+        return "{\"path\":\"" + path + "\",\"sha1\":\"" + Sha1(text) + "\",\"size\":" + Encoding.UTF8.GetByteCount(text)
+            + (url == null ? "" : ",\"url\":\"" + url + "\"") + "}";
+    }
+
+    private void Local(string rel, string text)
+    {
+        string file = Path.Combine(temp, rel);
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        File.WriteAllText(file, text);
+    }
+
+    private object Plan(object info, out long total)
+    {
+        object[] args = { info, temp, 0L };
+        object todo = Call(typeof(JiezhuangLauncher), "PlanUpdate", args);
+        total = (long)args[2];
+        return todo;
+    }
+
+    private static List<string> Paths(object files)
+    {
+        List<string> paths = new List<string>();
+        foreach (object f in (IEnumerable)files) paths.Add((string)f.GetType().GetField("Path").GetValue(f));
+        return paths;
+    }
+
+    [Fact]
+    public void ManifestPlansOnlyChangedFilesAndDownloadsThem()
+    {
+        Local("current.txt", "same");
+        Local("config/size.txt", "short");
+        Local("config/hash.txt", "abcd");
+        Local("old/stale.jar", "x");
+        http.Put("/client/files/current.txt", "same");
+        http.Put("/client/files/mods/new mod.jar", "new mod");
+        http.Put("/client/files/config/size.txt", "a longer text");
+        http.Put("/elsewhere/hash.txt", "wxyz");
+        http.Put("/client/latest.json", "{\"version\":\"26.4\",\"files\":["
+            + Entry("current.txt", "same", null) + "," + Entry("mods/new mod.jar", "new mod", null) + ","
+            + Entry("\\\\config\\\\size.txt", "a longer text", null) + ","
+            + Entry("config/hash.txt", "wxyz", http.BaseUrl + "elsewhere/hash.txt")
+            + "],\"remove\":[\"old/stale.jar\",\"old/gone.jar\"]}");
+        string url = http.BaseUrl + "client/latest.json";
+
+        object info = Call(typeof(JiezhuangLauncher), "FetchUpdate", url);
+        long total;
+        object todo = Plan(info, out total);
+        Assert.Equal(new string[] { "mods/new mod.jar", "config/size.txt", "config/hash.txt" }, Paths(todo));
+        Assert.Equal(7 + 13 + 4, total);
+        Assert.Equal(new string[] { "old/stale.jar" }, (List<string>)Call(typeof(JiezhuangLauncher), "PlanRemove", info, temp));
+
+        string baseUrl = (string)Call(typeof(JiezhuangLauncher), "ManifestBase", url);
+        foreach (object f in (IEnumerable)todo)
+            Call(typeof(JiezhuangLauncher), "DownloadFile",
+                Call(typeof(JiezhuangLauncher), "FileUrl", baseUrl, f),
+                Call(typeof(JiezhuangLauncher), "SafeCombine", temp, Get<string>(f, "Path")),
+                Get<string>(f, "Sha1"), Get<long>(f, "Size"));
+        Assert.Equal("new mod", File.ReadAllText(Path.Combine(temp, "mods", "new mod.jar")));
+        Assert.Empty(Paths(Plan(info, out total)));
+    }
+
+    [Fact]
+    public void BadDownloadsAndPathsOutsideTheRootAreRefused()
+    {
+        Local("a.txt", "old");
+        http.Put("/a.txt", "new!");
+        string target = Path.Combine(temp, "a.txt");
+        Assert.ThrowsAny<Exception>(delegate { Call(typeof(JiezhuangLauncher), "DownloadFile", http.BaseUrl + "a.txt", target, "", 3L); });
+        Assert.ThrowsAny<Exception>(delegate { Call(typeof(JiezhuangLauncher), "DownloadFile", http.BaseUrl + "a.txt", target, Sha1("other").ToLowerInvariant(), 4L); });
+        Assert.ThrowsAny<Exception>(delegate { Call(typeof(JiezhuangLauncher), "DownloadFile", http.BaseUrl + "missing.txt", target, "", 0L); });
+        Assert.Equal("old", File.ReadAllText(target));
+        Assert.Equal(new string[] { target }, Directory.GetFiles(temp));
+
+        Assert.ThrowsAny<Exception>(delegate { Call(typeof(JiezhuangLauncher), "SafeCombine", temp, "../x"); });
+        Assert.ThrowsAny<Exception>(delegate { Call(typeof(JiezhuangLauncher), "SafeCombine", temp, "a/../../x"); });
+    }
+
+    [Fact]
+    public void NoticeComesFromItsUrlElseTheLocalFile()
+    {
+        http.Put("/notice.txt", "  今晚八点维护 \r\n");
+        WriteData("公告地址.txt", http.BaseUrl + "notice.txt");
+        WriteData("公告.txt", "本地公告");
+        Open();
+        Label notice = Get<Label>(launcher, "lblNotice");
+        Call(launcher, "LoadNoticeAsync");
+        PumpUntil(delegate { return notice.Text == "今晚八点维护"; });
+
+        http.Put("/notice.txt", " \r\n");
+        Call(launcher, "LoadNoticeAsync");
+        PumpUntil(delegate { return notice.Text == "本地公告"; });
+
+        WriteData("公告地址.txt", http.BaseUrl + "missing.txt");
+        WriteData("公告.txt", "本地公告 2");
+        Call(launcher, "LoadNoticeAsync");
+        PumpUntil(delegate { return notice.Text == "本地公告 2"; });
+    }
+
+    [Fact]
+    public void SilentCheckRealignsTheVersionWhenFilesAlreadyMatch()
+    {
+        File.WriteAllText(Path.Combine(root, "realign.txt"), "same");
+        http.Put("/latest.json", "{\"version\":\"26.4\",\"files\":[" + Entry("realign.txt", "same", null) + "]}");
+        WriteData("更新地址.txt", http.BaseUrl + "latest.json");
+        Open();
+        Call(launcher, "CheckUpdate", true);
+        PumpUntil(delegate { return !Get<bool>(launcher, "updating"); });
+        Assert.Equal("26.4", ReadData("版本.txt"));
+        Assert.Equal("客户端 26.4", Get<Label>(launcher, "lblVersion").Text);
+    }
+}
