@@ -50,7 +50,7 @@ public class UpdateTests : LauncherTestBase
     private static List<string> Paths(object files)
     {
         List<string> paths = new List<string>();
-        foreach (object f in (IEnumerable)files) paths.Add((string)f.GetType().GetField("Path").GetValue(f));
+        foreach (object f in (IEnumerable)files) paths.Add(Get<string>(f, "Path"));
         return paths;
     }
 
@@ -61,7 +61,6 @@ public class UpdateTests : LauncherTestBase
         Local("config/size.txt", "short");
         Local("config/hash.txt", "abcd");
         Local("old/stale.jar", "x");
-        http.Put("/client/files/current.txt", "same");
         http.Put("/client/files/mods/new mod.jar", "new mod");
         http.Put("/client/files/config/size.txt", "a longer text");
         http.Put("/elsewhere/hash.txt", "wxyz");
