@@ -78,13 +78,21 @@ public class LauncherTests : LauncherTestBase
         if (!Environment.GetEnvironmentVariable("PATH").StartsWith(stubs))
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Open();
+        Get<ComboBox>(launcher, "cboName").Text = "ab";
+        bool returned = false;
+        launcher.BeginInvoke((MethodInvoker)delegate { Call(launcher, "StartGame", new object[] { null }); returned = true; });
+        Assert.NotNull(PumpUntil(delegate { return returned; }));
+        Assert.False(File.Exists(Path.Combine(root, "launcher.log")));
+        Assert.False(File.Exists(Path.Combine(root, "data", "启动设置.txt")));
+        Assert.False(File.Exists(Path.Combine(root, "data", "玩家名.txt")));
+
         Get<ComboBox>(launcher, "cboName").Text = " Steve_01 ";
         Get<ComboBox>(launcher, "cboMemory").SelectedIndex = 3;
         Get<ComboBox>(launcher, "cboSize").SelectedIndex = 2;
 
         Call(launcher, "StartGame", new object[] { null });
         Assert.Equal("请稍候…", Get<Button>(launcher, "btnOffline").Text);
-        PumpUntil(delegate { return !Get<bool>(launcher, "busy"); });
+        Assert.Null(PumpUntil(delegate { return !Get<bool>(launcher, "busy"); }));
 
         Assert.Equal("离线登录", Get<Button>(launcher, "btnOffline").Text);
         Assert.Equal("Steve_01", ReadData("玩家名.txt"));
@@ -95,7 +103,7 @@ public class LauncherTests : LauncherTestBase
 
         Get<ComboBox>(launcher, "cboSize").SelectedIndex = 4;
         Call(launcher, "StartGame", new object[] { null });
-        PumpUntil(delegate { return !Get<bool>(launcher, "busy"); });
+        Assert.Null(PumpUntil(delegate { return !Get<bool>(launcher, "busy"); }));
         Assert.Equal("memory=8192\r\nwindow=full\r\n", ReadData("启动设置.txt"));
         Assert.Equal("launch player=Steve_01 memory=8192M window=fullscreen premium=no",
             File.ReadAllLines(Path.Combine(root, "launcher.log")).Last());

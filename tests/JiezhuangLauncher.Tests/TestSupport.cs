@@ -70,8 +70,8 @@ public abstract class LauncherTestBase : IDisposable
     }
 
     /// <summary>Runs the window's messages until done. A message box that opens meanwhile is
-    /// closed and fails the test instead of blocking it.</summary>
-    internal static void PumpUntil(Func<bool> done)
+    /// closed, and its title is handed back (null when none opened).</summary>
+    internal static string PumpUntil(Func<bool> done)
     {
         string box = null;
         System.Windows.Forms.Timer watch = new System.Windows.Forms.Timer();
@@ -85,15 +85,15 @@ public abstract class LauncherTestBase : IDisposable
         DateTime limit = DateTime.UtcNow.AddSeconds(90);
         try
         {
-            while (!done() && box == null && DateTime.UtcNow < limit)
+            while (!done() && DateTime.UtcNow < limit)
             {
                 Application.DoEvents();
                 Thread.Sleep(20);
             }
         }
         finally { watch.Dispose(); }
-        Assert.True(box == null, "a message box opened: " + box);
         Assert.True(done(), "timed out");
+        return box;
     }
 
     internal static int FreePort()

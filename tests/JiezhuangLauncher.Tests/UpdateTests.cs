@@ -11,6 +11,7 @@ public class UpdateTests : LauncherTestBase
 {
     private readonly LocalHttpServer http = new LocalHttpServer();
     private readonly string temp = Path.Combine(Path.GetTempPath(), "jz-" + Guid.NewGuid().ToString("N"));
+    private const string Dir = "jz-update";
 
     public override void Dispose()
     {
@@ -18,6 +19,7 @@ public class UpdateTests : LauncherTestBase
         http.Dispose();
         if (Directory.Exists(temp)) Directory.Delete(temp, true);
         File.Delete(Path.Combine(root, "realign.txt"));
+        if (Directory.Exists(Path.Combine(root, Dir))) Directory.Delete(Path.Combine(root, Dir), true);
     }
 
     private static string Sha1(string text)
@@ -34,14 +36,14 @@ public class UpdateTests : LauncherTestBase
 
     private void Local(string rel, string text)
     {
-        string file = Path.Combine(temp, rel);
+        string file = Path.Combine(root, Dir, rel);
         Directory.CreateDirectory(Path.GetDirectoryName(file));
         File.WriteAllText(file, text);
     }
 
     private object Plan(object info, out long total)
     {
-        object[] args = { info, temp, 0L };
+        object[] args = { info, root, 0L };
         object todo = Call(typeof(JiezhuangLauncher), "PlanUpdate", args);
         total = (long)args[2];
         return todo;
@@ -54,46 +56,61 @@ public class UpdateTests : LauncherTestBase
         return paths;
     }
 
+    private object Remove(object info)
+    {
+        return Call(typeof(JiezhuangLauncher), "PlanRemove", info, root);
+    }
+
     [Fact]
-    public void ManifestPlansOnlyChangedFilesAndDownloadsThem()
+    public void UpdateFetchesChangedFilesAndRemovesStaleOnesOnlyWhenAllArrive()
     {
         Local("current.txt", "same");
         Local("config/size.txt", "short");
         Local("config/hash.txt", "abcd");
         Local("old/stale.jar", "x");
-        http.Put("/client/files/mods/new mod.jar", "new mod");
-        http.Put("/client/files/config/size.txt", "a longer text");
-        http.Put("/elsewhere/hash.txt", "wxyz");
+        http.Put("/client/files/jz-update/mods/new mod.jar", "new mod");
+        http.Put("/client/files/jz-update/config/size.txt", "a longer text");
+        http.Put("/elsewhere/hash.txt", "wxyq");
         http.Put("/client/latest.json", "{\"version\":\"26.4\",\"files\":["
-            + Entry("current.txt", "same", null) + "," + Entry("mods/new mod.jar", "new mod", null) + ","
-            + Entry("\\\\config\\\\size.txt", "a longer text", null) + ","
-            + Entry("config/hash.txt", "wxyz", http.BaseUrl + "elsewhere/hash.txt")
-            + "],\"remove\":[\"old/stale.jar\",\"old/gone.jar\"]}");
+            + Entry("jz-update/current.txt", "same", null) + "," + Entry("jz-update/mods/new mod.jar", "new mod", null) + ","
+            + Entry("\\\\jz-update\\\\config\\\\size.txt", "a longer text", null) + ","
+            + Entry("jz-update/config/hash.txt", "wxyz", http.BaseUrl + "elsewhere/hash.txt")
+            + "],\"remove\":[\"jz-update/old/stale.jar\",\"jz-update/old/gone.jar\"]}");
         string url = http.BaseUrl + "client/latest.json";
+        string stale = Path.Combine(root, Dir, "old", "stale.jar");
 
         object info = Call(typeof(JiezhuangLauncher), "FetchUpdate", url);
         long total;
         object todo = Plan(info, out total);
-        Assert.Equal(new string[] { "mods/new mod.jar", "config/size.txt", "config/hash.txt" }, Paths(todo));
+        Assert.Equal(new string[] { "jz-update/mods/new mod.jar", "jz-update/config/size.txt", "jz-update/config/hash.txt" }, Paths(todo));
         Assert.Equal(7 + 13 + 4, total);
-        Assert.Equal(new string[] { "old/stale.jar" }, (List<string>)Call(typeof(JiezhuangLauncher), "PlanRemove", info, temp));
+        Assert.Equal(new string[] { "jz-update/old/stale.jar" }, (List<string>)Remove(info));
 
-        string baseUrl = (string)Call(typeof(JiezhuangLauncher), "ManifestBase", url);
-        foreach (object f in (IEnumerable)todo)
-            Call(typeof(JiezhuangLauncher), "DownloadFile",
-                Call(typeof(JiezhuangLauncher), "FileUrl", baseUrl, f),
-                Call(typeof(JiezhuangLauncher), "SafeCombine", temp, Get<string>(f, "Path")),
-                Get<string>(f, "Sha1"), Get<long>(f, "Size"));
-        Assert.Equal("new mod", File.ReadAllText(Path.Combine(temp, "mods", "new mod.jar")));
+        Open();
+        Call(launcher, "StartIncrementalUpdate", info, todo, Remove(info), url);
+        Assert.NotNull(PumpUntil(delegate { return !Get<bool>(launcher, "updating"); }));
+        Assert.True(File.Exists(stale));
+        Assert.False(File.Exists(Path.Combine(root, "data", "版本.txt")));
+
+        http.Put("/elsewhere/hash.txt", "wxyz");
+        info = Call(typeof(JiezhuangLauncher), "FetchUpdate", url);
+        Call(launcher, "StartIncrementalUpdate", info, Plan(info, out total), Remove(info), url);
+        Assert.NotNull(PumpUntil(delegate { return !Get<bool>(launcher, "updating"); }));
+        Assert.Equal("new mod", File.ReadAllText(Path.Combine(root, Dir, "mods", "new mod.jar")));
+        Assert.Equal("wxyz", File.ReadAllText(Path.Combine(root, Dir, "config", "hash.txt")));
+        Assert.False(File.Exists(stale));
+        Assert.Equal("26.4", ReadData("版本.txt"));
+        Assert.Equal("客户端 26.4", Get<Label>(launcher, "lblVersion").Text);
         Assert.Empty(Paths(Plan(info, out total)));
     }
 
     [Fact]
     public void BadDownloadsAndPathsOutsideTheRootAreRefused()
     {
-        Local("a.txt", "old");
-        http.Put("/a.txt", "new!");
+        Directory.CreateDirectory(temp);
         string target = Path.Combine(temp, "a.txt");
+        File.WriteAllText(target, "old");
+        http.Put("/a.txt", "new!");
         Assert.ThrowsAny<Exception>(delegate { Call(typeof(JiezhuangLauncher), "DownloadFile", http.BaseUrl + "a.txt", target, "", 3L); });
         Assert.ThrowsAny<Exception>(delegate { Call(typeof(JiezhuangLauncher), "DownloadFile", http.BaseUrl + "a.txt", target, Sha1("other").ToLowerInvariant(), 4L); });
         Assert.ThrowsAny<Exception>(delegate { Call(typeof(JiezhuangLauncher), "DownloadFile", http.BaseUrl + "missing.txt", target, "", 0L); });
@@ -113,16 +130,16 @@ public class UpdateTests : LauncherTestBase
         Open();
         Label notice = Get<Label>(launcher, "lblNotice");
         Call(launcher, "LoadNoticeAsync");
-        PumpUntil(delegate { return notice.Text == "今晚八点维护"; });
+        Assert.Null(PumpUntil(delegate { return notice.Text == "今晚八点维护"; }));
 
         http.Put("/notice.txt", " \r\n");
         Call(launcher, "LoadNoticeAsync");
-        PumpUntil(delegate { return notice.Text == "本地公告"; });
+        Assert.Null(PumpUntil(delegate { return notice.Text == "本地公告"; }));
 
         WriteData("公告地址.txt", http.BaseUrl + "missing.txt");
         WriteData("公告.txt", "本地公告 2");
         Call(launcher, "LoadNoticeAsync");
-        PumpUntil(delegate { return notice.Text == "本地公告 2"; });
+        Assert.Null(PumpUntil(delegate { return notice.Text == "本地公告 2"; }));
     }
 
     [Fact]
@@ -133,7 +150,7 @@ public class UpdateTests : LauncherTestBase
         WriteData("更新地址.txt", http.BaseUrl + "latest.json");
         Open();
         Call(launcher, "CheckUpdate", true);
-        PumpUntil(delegate { return !Get<bool>(launcher, "updating"); });
+        Assert.Null(PumpUntil(delegate { return !Get<bool>(launcher, "updating"); }));
         Assert.Equal("26.4", ReadData("版本.txt"));
         Assert.Equal("客户端 26.4", Get<Label>(launcher, "lblVersion").Text);
     }
