@@ -84,10 +84,11 @@ public class UpdateTests : LauncherTestBase
         object todo = Plan(info, out total);
         Assert.Equal(new string[] { "jz-update/mods/new mod.jar", "jz-update/config/size.txt", "jz-update/config/hash.txt" }, Paths(todo));
         Assert.Equal(7 + 13 + 4, total);
-        Assert.Equal(new string[] { "jz-update/old/stale.jar" }, (List<string>)Remove(info));
+        object deletes = Remove(info);
+        Assert.Equal(new string[] { "jz-update/old/stale.jar" }, (List<string>)deletes);
 
         Open();
-        Call(launcher, "StartIncrementalUpdate", info, todo, Remove(info), url);
+        Call(launcher, "StartIncrementalUpdate", info, todo, deletes, url);
         Assert.NotNull(PumpUntil(delegate { return !Get<bool>(launcher, "updating"); }));
         Assert.True(File.Exists(stale));
         Assert.False(File.Exists(Path.Combine(root, "data", "版本.txt")));
