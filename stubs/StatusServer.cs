@@ -33,12 +33,12 @@ internal static class StatusServer
             {
                 NetworkStream ns = client.GetStream();
                 // Handshake: id 0, protocol version, host string, 2-byte port, next state.
-                byte[] hs = ReadPacket(ns);
-                int p = 1;
-                ReadVarInt(hs, ref p);
-                int hostLength = ReadVarInt(hs, ref p);
-                p += hostLength + 2;
-                if (hs[0] != 0x00 || ReadVarInt(hs, ref p) != 1) return;
+                MemoryStream hs = new MemoryStream(ReadPacket(ns));
+                if (hs.ReadByte() != 0x00) return;
+                ReadVarInt(hs);
+                int hostLength = ReadVarInt(hs);
+                hs.Position += hostLength + 2;
+                if (ReadVarInt(hs) != 1) return;
                 byte[] request = ReadPacket(ns);
                 if (request.Length != 1 || request[0] != 0x00) return;
                 byte[] json = Encoding.UTF8.GetBytes("{\"version\":{\"name\":\"status stand-in\",\"protocol\":767},"
@@ -58,14 +58,7 @@ internal static class StatusServer
 
     private static byte[] ReadPacket(Stream s)
     {
-        int length = 0, shift = 0, b;
-        do
-        {
-            b = s.ReadByte();
-            if (b < 0) throw new EndOfStreamException("connection closed");
-            length |= (b & 0x7F) << shift;
-            shift += 7;
-        } while ((b & 0x80) != 0);
+        int length = ReadVarInt(s);
         byte[] buf = new byte[length];
         int got = 0;
         while (got < length)
@@ -85,12 +78,13 @@ internal static class StatusServer
         s.Write(packet.ToArray(), 0, (int)packet.Length);
     }
 
-    private static int ReadVarInt(byte[] buf, ref int p)
+    private static int ReadVarInt(Stream s)
     {
         int result = 0, shift = 0, b;
         do
         {
-            b = buf[p++];
+            b = s.ReadByte();
+            if (b < 0) throw new EndOfStreamException("connection closed");
             result |= (b & 0x7F) << shift;
             shift += 7;
         } while ((b & 0x80) != 0);
