@@ -1982,8 +1982,8 @@ internal class JiezhuangLauncher : Form
                     got += n;
                 }
                 if (got < 2) return false;
-                int offset = 1;
-                int jsonLen = ReadVarInt(buf, 0, out offset);
+                int offset;
+                ReadVarInt(buf, 0, out offset);
                 string json = Encoding.UTF8.GetString(buf, offset, got - offset);
 
                 // The numbers are picked out with regexes instead of a JSON parser. The first
@@ -2004,7 +2004,7 @@ internal class JiezhuangLauncher : Form
                 Buffer.BlockCopy(num, 0, pingReq, 2, 8);
                 // The stopwatch measures only the ping round trip, not the connect or the status
                 // exchange.
-                System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
+                Stopwatch sw = Stopwatch.StartNew();
                 ns.Write(pingReq, 0, pingReq.Length);
                 int pongLen = ReadVarInt(ns);
                 if (pongLen > 0)
