@@ -136,8 +136,7 @@ internal class LocalHttpServer : IDisposable
                 {
                     HttpListenerContext c = listener.GetContext();
                     byte[] body;
-                    lock (Pages)
-                        if (!Pages.TryGetValue(Uri.UnescapeDataString(c.Request.Url.AbsolutePath), out body)) body = null;
+                    lock (Pages) Pages.TryGetValue(Uri.UnescapeDataString(c.Request.Url.AbsolutePath), out body);
                     if (body == null) c.Response.StatusCode = 404;
                     else c.Response.OutputStream.Write(body, 0, body.Length);
                     c.Response.Close();
